@@ -128,7 +128,7 @@ namespace Utility
                 request.Credentials = new System.Net.NetworkCredential(GetValConfig(Goodies.OptName["username"]),
                                                                         GetValConfig(Goodies.OptName["password"]));
                 request.PreAuthenticate = true;
-                _ = (System.Net.HttpWebResponse)request.GetResponse();
+                request.GetResponse().Close();
                 
                 
             }
