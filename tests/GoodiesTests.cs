@@ -184,6 +184,7 @@ namespace Utility.Tests
                 probe.Stop();
                 listener.Prefixes.Add("http://" + Host + "/");
                 listener.Start();
+                var body = Encoding.ASCII.GetBytes(answer);
                 new Thread(() =>
                 {
                     try
@@ -193,7 +194,6 @@ namespace Utility.Tests
                             var context = listener.GetContext();
                             var user = (HttpListenerBasicIdentity)context.User.Identity;
                             got.Add(context.Request.RawUrl + " " + user.Name + " " + user.Password);
-                            var body = Encoding.ASCII.GetBytes(answer);
                             context.Response.OutputStream.Write(body, 0, body.Length);
                             context.Response.Close();
                         }
