@@ -287,7 +287,7 @@ namespace Utility
             {
                 foreach (string Val in Opt)
                 {
-                    xc = Val.Split('=');
+                    xc = Val.Split(new[] { '=' }, 2);
                     if (xc[0] == code)
                     {
                         ret = xc[1];
@@ -379,31 +379,30 @@ namespace Utility
                 {
                     Directory.CreateDirectory(Goodies.GetJoinDocumentsPath(FCONFIGSUBDIR));
                 }
-                StreamWriter file = new StreamWriter(Goodies.GetJoinDocumentsPath(FCONFIGSUBPATH));
-
-                int i = 0;
-                string optToWrite = "";
-                foreach (var Val in OptName)
+                using (StreamWriter file = new StreamWriter(Goodies.GetJoinDocumentsPath(FCONFIGSUBPATH)))
                 {
-                    optToWrite = Val.Key + "=";
-                    
-                    if (i < opt.Count)
+                    int i = 0;
+                    string optToWrite = "";
+                    foreach (var Val in OptName)
                     {
-                        optToWrite += opt[i];
-                        i += 1;
-                    }
+                        optToWrite = Val.Key + "=";
+                        
+                        if (i < opt.Count)
+                        {
+                            optToWrite += opt[i];
+                            i += 1;
+                        }
 
-                    optToWrite += "\n";
-                    file.WriteLine(optToWrite);
+                        optToWrite += "\n";
+                        file.WriteLine(optToWrite);
+                    }
                 }
-                
-                file.Close();
             }
             catch { }
         }
         public static bool IsValidIP(string addr)
         {
-            Regex ip = new Regex(@"\b(25[0-5]|2[0-4][0-9]|[01]?[0-9][0-9]?)\.(25[0-5]|2[0-4][0-9]|[01]?[0-9][0-9]?)\.(25[0-5]|2[0-4][0-9]|[01]?[0-9][0-9]?)\.(25[0-5]|2[0-4][0-9]|[01]?[0-9][0-9]?)\b");
+            Regex ip = new Regex(@"^(25[0-5]|2[0-4][0-9]|[01]?[0-9][0-9]?)\.(25[0-5]|2[0-4][0-9]|[01]?[0-9][0-9]?)\.(25[0-5]|2[0-4][0-9]|[01]?[0-9][0-9]?)\.(25[0-5]|2[0-4][0-9]|[01]?[0-9][0-9]?)(:[0-9]+)?$");
             var ret = false;
             if (addr == "") return ret;
             ret = ip.IsMatch(addr);
