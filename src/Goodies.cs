@@ -77,10 +77,10 @@ namespace Utility
 
         public static void MainTryCall(string arg)
         {
-            string selectedText = RetrNumber(arg);
+            string number = RetrNumber(arg);
             string URLToOpen = "http://";
 
-            if (selectedText != "" && selectedText.Length < 16)
+            if (number != "" && number.Length < 16)
             {
                 var model = GetValConfig(Goodies.OptName["model"]);
 
@@ -89,7 +89,7 @@ namespace Utility
                     case "Yealink":
                         URLToOpen += GetValConfig(OptName["ip"]);
                         URLToOpen += "/servlet?number=";
-                        URLToOpen += selectedText;
+                        URLToOpen += number;
                         URLToOpen += "&outgoing_uri=";
                         URLToOpen += GetValConfig(OptName["ext"]);
                         URLToOpen += "@";
@@ -107,14 +107,14 @@ namespace Utility
                             URLToOpen += "HEADSET";
 
                         URLToOpen += ";";
-                        URLToOpen += selectedText;
+                        URLToOpen += number;
                         URLToOpen += ";ENTER";
                         break;
                     case "Snom":
                         URLToOpen += GetValConfig(OptName["ip"]);
                         URLToOpen += "/command.htm";
                         URLToOpen += "?number=";
-                        URLToOpen += selectedText;
+                        URLToOpen += number;
                         break;
                     default:
                         break;
@@ -281,16 +281,16 @@ namespace Utility
         public static string GetValConfig(string code)
         {
             List<string> Opt = ReadConfig();
-            string[] xc;
+            string[] keyVal;
             String ret = " ";
             try
             {
                 foreach (string Val in Opt)
                 {
-                    xc = Val.Split(new[] { '=' }, 2);
-                    if (xc[0] == code)
+                    keyVal = Val.Split(new[] { '=' }, 2);
+                    if (keyVal[0] == code)
                     {
-                        ret = xc[1];
+                        ret = keyVal[1];
                         break;
                     }
                 }
@@ -352,7 +352,7 @@ namespace Utility
 
         public static void WriteVal(string key , string val)
         {            
-            List<string> opDict = new List<string>();
+            List<string> opt = new List<string>();
             var valToWrite = "";
             foreach (var Val in OptName)
             {
@@ -365,10 +365,10 @@ namespace Utility
                     valToWrite = GetValConfig(Val.Value);
                 }
 
-                opDict.Add(valToWrite);
+                opt.Add(valToWrite);
             }
 
-            WriteConfig(opDict);
+            WriteConfig(opt);
         }
 
         public static void WriteConfig(List<string> opt)
@@ -486,19 +486,19 @@ namespace Utility
         {
             selection = selection.Trim();
             int SelectionLen = selection.Length;
-            int iInternalTrunk = 0 ;
-            while (iInternalTrunk < SelectionLen && SelectionLen > 0)
+            int i = 0 ;
+            while (i < SelectionLen && SelectionLen > 0)
             {                
-                if (!char.IsDigit(selection[iInternalTrunk]))
+                if (!char.IsDigit(selection[i]))
                 {
-                    if (selection[iInternalTrunk] != '+')
+                    if (selection[i] != '+')
                     {
-                        selection = selection.Replace(selection[iInternalTrunk].ToString(), "");
+                        selection = selection.Replace(selection[i].ToString(), "");
                         SelectionLen = selection.Length;
                         continue;
                     }                                            
                 }        
-                iInternalTrunk += 1;                
+                i += 1;                
             }      
 
             var Pref = GetValConfig(Goodies.OptName["pref"]);
