@@ -122,10 +122,10 @@ namespace Utility
             }
             try
             {                
-                System.Net.HttpWebRequest request = (System.Net.HttpWebRequest)WebRequest.Create(new Uri(URLToOpen));
+                WebRequest request = WebRequest.Create(new Uri(URLToOpen));
        
 
-                request.Credentials = new System.Net.NetworkCredential(GetValConfig(Goodies.OptName["username"]),
+                request.Credentials = new NetworkCredential(GetValConfig(Goodies.OptName["username"]),
                                                                         GetValConfig(Goodies.OptName["password"]));
                 request.PreAuthenticate = true;
                 request.GetResponse().Close();
@@ -274,8 +274,7 @@ namespace Utility
         public static string GetJoinDocumentsPath(string path)
         {
             string MyDocument = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
-            string SubPath = "\\" + path;
-            return MyDocument + SubPath;
+            return MyDocument + "\\" + path;
         }
 
         public static string GetValConfig(string code)
@@ -403,10 +402,8 @@ namespace Utility
         public static bool IsValidIP(string addr)
         {
             Regex ip = new Regex(@"^(25[0-5]|2[0-4][0-9]|[01]?[0-9][0-9]?)\.(25[0-5]|2[0-4][0-9]|[01]?[0-9][0-9]?)\.(25[0-5]|2[0-4][0-9]|[01]?[0-9][0-9]?)\.(25[0-5]|2[0-4][0-9]|[01]?[0-9][0-9]?)(:[0-9]+)?$");
-            var ret = false;
-            if (addr == "") return ret;
-            ret = ip.IsMatch(addr);
-            return ret;
+            if (addr == "") return false;
+            return ip.IsMatch(addr);
         }
 
         public static string subsMac(string MAC)
@@ -520,10 +517,9 @@ namespace Utility
                     Pref = Pref.Replace("+", "");
                     if (selection.StartsWith(Pref))
                     {
-                        int PrefLen = Pref.Length;
                         try
                         {
-                            selection = selection.Remove(0, PrefLen);
+                            selection = selection.Remove(0, Pref.Length);
                         }
                         catch { }
                     }
