@@ -313,9 +313,9 @@ namespace Utility
                 {
                     file = new StreamReader(Goodies.GetJoinDocumentsPath(FCONFIGSUBPATH));
                 }
-                else if (File.Exists(Goodies.GetJoinDocumentsPath("EzDial//Config.txt")))
+                else if (File.Exists(Goodies.GetJoinDocumentsPath(FCONFIGSUBDIR + "\\" + FCONFIGNAME_OLD)))
                 {
-                    file = new StreamReader(Goodies.GetJoinDocumentsPath("EzDial//Config.txt"));
+                    file = new StreamReader(Goodies.GetJoinDocumentsPath(FCONFIGSUBDIR + "\\" + FCONFIGNAME_OLD));
                 }
 
                 try
